@@ -1,7 +1,7 @@
 /*
  * Reasons a TCP connection ends; Unknown is the default value.
  */
-namespace Wellano.Network.Models.Network
+namespace Wellano.Network.Enumeration
 {
     /// <summary>
     /// The reason a tcp connection is disconnected.
