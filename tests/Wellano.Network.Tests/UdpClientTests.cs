@@ -34,7 +34,7 @@ namespace Wellano.Network.Tests
             Assert.Equal("hello", Encoding.ASCII.GetString(text.Data));
             Assert.Equal(IPAddress.Loopback, text.IpEndPoint.Address);
             // The listener posts its next receive only after DataReceived returns, and a datagram
-            // that completes it before CurrentAsyncResult is set is dropped, so let that happen.
+            // that completes it before CurrentAsyncResult is set is dropped, so wait for the post.
             Thread.Sleep(100);
             sender.Send(new byte[] { 1, 2, 3 });
             var bytes = Next();
