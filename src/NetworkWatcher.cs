@@ -17,6 +17,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Wellano.Common.Data;
 using log4net;
@@ -56,10 +57,12 @@ namespace Wellano.Network.Models.Network
         }
 
         /// <summary>
-        /// Runs on a system notification thread for every address change, and its three passes
-        /// (changed IP, removed, added) all compare against the collection as it stands before any
-        /// check thread finishes.
+        /// Runs on a system notification thread for every address change, holding the watcher's
+        /// lock, which a check thread also takes to finish; so its three passes (changed IP,
+        /// removed, added) all compare against the collection and CheckThreads as they stand
+        /// before any check thread finishes.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void NetworkChange_NetworkAddressChanged(object sender, EventArgs e)
         {
             var updatedAdapters = NetworkTools.GetAdapterInfoList().ToList();
@@ -202,20 +205,25 @@ namespace Wellano.Network.Models.Network
 
                 listener.Stop();
 
-                // Any entry with the same FullName is replaced, so the new object, with the new IP
-                // and SentAdapterLost false, takes its place and a later loss can be reported
-                // again.
-                var existingAdapter = PrivateAvailableAdapters.FirstOrDefault(x => x.FullName == adapter.FullName);
-                if (existingAdapter != null)
-                    PrivateAvailableAdapters.Remove(existingAdapter);
+                // The lock that the address-change handler holds, so the two threads never use the
+                // collection or CheckThreads at once.
+                lock (this)
+                {
+                    // Any entry with the same FullName is replaced, so the new object, with the new
+                    // IP and SentAdapterLost false, takes its place and a later loss can be reported
+                    // again.
+                    var existingAdapter = PrivateAvailableAdapters.FirstOrDefault(x => x.FullName == adapter.FullName);
+                    if (existingAdapter != null)
+                        PrivateAvailableAdapters.Remove(existingAdapter);
 
-                PrivateAvailableAdapters.Add(adapter);
+                    PrivateAvailableAdapters.Add(adapter);
 
-                Log.Debug("AdapterAdded: " + adapter?.FullName);
-                AdapterAdded?.Invoke(this, adapter);
+                    Log.Debug("AdapterAdded: " + adapter?.FullName);
+                    AdapterAdded?.Invoke(this, adapter);
 
-                // The thread removes its own entry once its work is done.
-                CheckThreads.Remove(adapter.Name);
+                    // The thread removes its own entry once its work is done.
+                    CheckThreads.Remove(adapter.Name);
+                }
             }
         }
 
