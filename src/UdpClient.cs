@@ -200,8 +200,9 @@ namespace Wellano.Network.Models.Network
                     EndPoint epRemote = Socket.LocalEndPoint;
                     try
                     {
-                        // Kept so OnReceive ends only the receive posted here or by itself.
-                        CurrentAsyncResult = Socket.BeginReceiveFrom(Buffer, 0, Buffer.Length, SocketFlags.None, ref epRemote, OnReceive, null);
+                        // Carries this socket, so OnReceive ends only a receive posted on the current
+                        // socket, even one that completes before the assignment below.
+                        CurrentAsyncResult = Socket.BeginReceiveFrom(Buffer, 0, Buffer.Length, SocketFlags.None, ref epRemote, OnReceive, Socket);
                     }
                     catch (Exception e)
                     {
@@ -262,10 +263,21 @@ namespace Wellano.Network.Models.Network
             {
                 // Placeholder that EndReceiveFrom overwrites with the sender's address.
                 EndPoint epRemote = Socket.LocalEndPoint;
-                // Any other completion is skipped, and a fresh receive is still posted below.
-                if (result == CurrentAsyncResult)
+                // A completion from a socket that a later Connect replaced is skipped and posts
+                // nothing, as that Connect posted its own receive.
+                if (result.AsyncState == Socket)
                 {
-                    int read = Socket.EndReceiveFrom(result, ref epRemote);
+                    int read = 0;
+                    try
+                    {
+                        read = Socket.EndReceiveFrom(result, ref epRemote);
+                    }
+                    catch (SocketException e)
+                    {
+                        // A failed receive, such as a reset after an ICMP unreachable reply, raises
+                        // no event, and the next receive is still posted below.
+                        Log.Error(e);
+                    }
 
                     // Zero-byte datagrams raise no event.
                     if (read > 0)
@@ -277,12 +289,18 @@ namespace Wellano.Network.Models.Network
                         DataReceived?.Invoke(this, new ReceivedData { IpEndPoint = (IPEndPoint)epRemote, Data = data });
                     }
                 }
-                // Posted after every completion, keeping exactly one receive pending.
-                CurrentAsyncResult = Socket.BeginReceiveFrom(Buffer, 0, Buffer.Length, SocketFlags.None, ref epRemote, OnReceive, null);
+                else
+                {
+                    return;
+                }
+                // Posted after every completion on the current socket, keeping exactly one receive
+                // pending.
+                CurrentAsyncResult = Socket.BeginReceiveFrom(Buffer, 0, Buffer.Length, SocketFlags.None, ref epRemote, OnReceive, Socket);
             }
             catch (Exception e)
             {
-                // An exception before the line above leaves no receive pending, so the loop stops.
+                // An exception other than a failed receive, or one from the line above, leaves no
+                // receive pending, so the loop stops.
                 Log.Error(e);
             }
         }

@@ -33,13 +33,17 @@ namespace Wellano.Network.Tests
             var text = Next();
             Assert.Equal("hello", Encoding.ASCII.GetString(text.Data));
             Assert.Equal(IPAddress.Loopback, text.IpEndPoint.Address);
-            // The listener posts its next receive only after DataReceived returns, and a datagram
-            // that completes it before CurrentAsyncResult is set is dropped, so wait for the post.
-            Thread.Sleep(100);
             sender.Send(new byte[] { 1, 2, 3 });
             var bytes = Next();
             Assert.Equal(new byte[] { 1, 2, 3 }, bytes.Data);
             Assert.Equal(text.IpEndPoint, bytes.IpEndPoint);
+
+            // Restarting while listening: the closed socket's receive completes late and must not
+            // disturb the new socket's receives.
+            listener.StartListening("");
+            Thread.Sleep(50);
+            sender.Send(new byte[] { 4 });
+            Assert.Equal(new byte[] { 4 }, Next()?.Data);
 
             listener.StopListening();
             Assert.False(listener.IsConnected);
