@@ -128,12 +128,14 @@ namespace Wellano.Network.Models.Network
         /// <param name="ipAddress">The ipAddress</param>
         public void StartListening(string ipAddress)
         {
-            // Closing first also unsubscribes Udp_Connected, so the handler stays attached only
-            // once after the line below.
+            // Closing first also unsubscribes Udp_Connected, and so does the line after, for a
+            // listener that was disconnected directly or never connected, so the handler stays
+            // attached only once.
             if (IsConnected)
             {
                 StopListening();
             }
+            Connected -= Udp_Connected;
 
             // Connect raises Connected synchronously, so the multicast join happens before Connect
             // returns and before the first receive is posted.
@@ -242,8 +244,12 @@ namespace Wellano.Network.Models.Network
             catch (Exception e)
             {
                 // Connected is never raised with false here; when the failure comes before
-                // IsConnected is set, it stays false.
+                // IsConnected is set, it stays false and the new socket is closed.
                 Log.Error(e);
+                if (!IsConnected)
+                {
+                    Socket?.Close();
+                }
             }
         }
 
