@@ -162,6 +162,8 @@ namespace Wellano.Network.Models.Network
             LocalIpAddress = localIpAddress;
             try
             {
+                // A connection left open by an earlier Connect is closed before it is replaced.
+                Socket?.Close();
                 // Create the Client socket and try to connect
                 Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 // Port 0 lets the system choose a free local port.
@@ -197,6 +199,8 @@ namespace Wellano.Network.Models.Network
             }
             catch (Exception ex)
             {
+                // The socket created above is closed when Bind or a later step throws.
+                Socket?.Close();
                 LastErrorText = ex.ToString();
                 Error?.Invoke(this, new NetworkError
                 {
@@ -271,14 +275,17 @@ namespace Wellano.Network.Models.Network
             {
                 Disconnected?.Invoke(this, new DisconnectReason { DisconnectionReason = Enumeration.DisconnectionReason.User });
 
-                // Shuts down both directions before closing; if either call throws, IsConnected
-                // keeps its old value and false is returned.
+                // Shuts down both directions before closing; if either call throws, the catch
+                // below still closes the socket and clears IsConnected, and false is returned.
                 Socket.Shutdown(SocketShutdown.Both);
                 Socket.Close();
                 IsConnected = false;
             }
             catch (Exception ex)
             {
+                // Shutdown throws after the peer reset the connection, for example.
+                Socket?.Close();
+                IsConnected = false;
                 LastErrorText = ex.ToString();
                 Error?.Invoke(this, new NetworkError
                 {
