@@ -128,8 +128,8 @@ namespace Wellano.Network.Models.Network
         /// <param name="ipAddress">The ipAddress</param>
         public void StartListening(string ipAddress)
         {
-            // Closing first also unsubscribes Udp_Connected, and so does the line after, for a
-            // listener that was disconnected directly or never connected, so the handler stays
+            // Closing first also unsubscribes Udp_Connected; the line after the block does so for a
+            // listener that was never connected or was disconnected directly, so the handler is
             // attached only once.
             if (IsConnected)
             {
