@@ -25,8 +25,7 @@ namespace Wellano.Network.Models.Network
             if (string.IsNullOrEmpty(ipAddress))
                 return false;
 
-            var regex = Regex.IsMatch(ipAddress, ValidIpAddressRegularExpression);
-            return regex;
+            return Regex.IsMatch(ipAddress, ValidIpAddressRegularExpression);
         }
 
         public static bool IsMulticastIpAddress(string ipAddress)
@@ -34,8 +33,7 @@ namespace Wellano.Network.Models.Network
             if (string.IsNullOrEmpty(ipAddress))
                 return false;
 
-            var regex = Regex.IsMatch(ipAddress, ValidMulticastIpAddressRegularExpression);
-            return regex;
+            return Regex.IsMatch(ipAddress, ValidMulticastIpAddressRegularExpression);
         }
 
         /// <summary>
@@ -220,7 +218,7 @@ namespace Wellano.Network.Models.Network
             // empty address list makes the indexing above throw.
             foreach (var ip in Dns.GetHostAddresses(Environment.MachineName))
             {
-                if (ip.AddressFamily.ToString() == "InterNetwork")
+                if (ip.AddressFamily == AddressFamily.InterNetwork)
                 {
                     result = ip;
                     break;
