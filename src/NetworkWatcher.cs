@@ -119,10 +119,10 @@ namespace Wellano.Network.Models.Network
             }
 
             // Check for existing adapters that are no longer available
-            var ThreadsToRemove = CheckThreads.Where(x => updatedAdapters.All(y => x.Key != y.Name)).ToList();
+            var threadsToRemove = CheckThreads.Where(x => updatedAdapters.All(y => x.Key != y.Name)).ToList();
             // Checks for adapters whose Name no longer appears are aborted; their dictionary
             // entries stay in place.
-            foreach (var thread in ThreadsToRemove)
+            foreach (var thread in threadsToRemove)
             {
                 thread.Value.Abort();
             }
@@ -135,7 +135,7 @@ namespace Wellano.Network.Models.Network
             
             if (adaptersToRemove.Any())
             {                               
-                PrivateAvailableAdapters.RemoveRange(adaptersToRemove.ToList());
+                PrivateAvailableAdapters.RemoveRange(adaptersToRemove);
                 adaptersToRemove.ForEach(adapter =>
                 {
                     Log.Debug("AdapterLost: " + adapter?.FullName);
