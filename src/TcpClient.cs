@@ -101,9 +101,8 @@ namespace Wellano.Network.Models.Network
         public void Connect(string localIpAddress, string server)
         {
             LocalIpAddress = localIpAddress;
-            string s = server;
-            string[] h = s.Split(':');
-            if (h.Length != 2)
+            string[] hostAndPort = server.Split(':');
+            if (hostAndPort.Length != 2)
             {
                 Error?.Invoke(this, new NetworkError
                                     {
@@ -115,7 +114,7 @@ namespace Wellano.Network.Models.Network
             int port;
             try
             {
-                port = int.Parse(h[1]);
+                port = int.Parse(hostAndPort[1]);
                 // Ports below 1024 are refused here, so "host:80" raises Error even though the
                 // other overloads would accept it.
                 if (port < 1024 || port > 65535)
@@ -136,11 +135,11 @@ namespace Wellano.Network.Models.Network
                 return;
             }
 
-            s = h[0];
+            string host = hostAndPort[0];
             string error = "";
             // A four-part host is parsed directly and anything else resolved through DNS; on
             // failure error holds the message passed to Error.
-            var ipEnd = NetworkTools.ResolveHostEndPoint(ref error, s, port);
+            var ipEnd = NetworkTools.ResolveHostEndPoint(ref error, host, port);
             if (ipEnd == null)
             {
                 Error?.Invoke(this, new NetworkError
