@@ -48,23 +48,23 @@ namespace Wellano.Network.Models.Network
         public bool MultiCast { get; set; }
 
         /// <summary>
-        /// Gets or sets the udp byteReceived port.
+        /// Gets or sets the udp send and receive port.
         /// </summary>
         public int SendReceivePort { get; set; }
 
         /// <summary>
-        /// Gets or sets the udp byteReceived ip address
+        /// Gets or sets the udp send and receive ip address
         /// </summary>
         public string SendReceiveIpAddress { get; set; }
 
         /// <summary>
-        /// Gets or sets the time to live for udp byteReceived
+        /// Gets or sets the time to live for udp send
         /// </summary>
         public int TimeToLive { get; set; }
 
         /// <summary>
         /// Gets or sets a value indicating whether the datagram can be fragmented by
-        /// by any router between the byteReceived an receive nodes.
+        /// by any router between the send and receive nodes.
         /// </summary>
         public bool DoNotFragment { get; set; }
 
